@@ -1,0 +1,13 @@
+namespace FoeHelper2
+{
+    /// <summary>
+    /// Outcome of one drag; Skipped and Failed are separate values.
+    /// </summary>
+    public enum DragResult
+    {
+        Skipped,
+        Moved,
+        Failed,
+    }
+
+}
