@@ -290,8 +290,8 @@ namespace FoeHelper2
             // This relies on the ComboBox item order. Index 1 is Wait for image; any other index,
             // including -1, means Click.
             MacroImageSearchMode mode = ActionModeComboBox.SelectedIndex == 1
-                ? MacroImageSearchMode.WaitForImage
-                : MacroImageSearchMode.Click;
+                ? MacroImageSearchMode.WaitOnly
+                : MacroImageSearchMode.ClickRelative;
 
             CreatedEvent = new MacroEvent
             {

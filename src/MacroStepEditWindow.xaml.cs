@@ -637,7 +637,7 @@ namespace FoeHelper2
                 _event.SearchOffsetX = offsetX;
                 _event.SearchOffsetY = offsetY;
                 _event.SearchSpread = spread;
-                _event.ImageSearchMode = ActionModeComboBox.SelectedIndex == 1 ? MacroImageSearchMode.WaitOnly : MacroImageSearchMode.ClickAfterWait;
+                _event.ImageSearchMode = ActionModeComboBox.SelectedIndex == 1 ? MacroImageSearchMode.WaitOnly : MacroImageSearchMode.ClickRelative;
                 _event.WaitTimeoutMs = waitTimeout;
             }
 

@@ -74,7 +74,7 @@ namespace FoeHelper2
             base.OnClosed(e);
         }
 
-        private static BitmapSource ConvertBitmap(Bitmap bmp)
+        internal static BitmapSource ConvertBitmap(Bitmap bmp)
         {
             // GetHbitmap makes a GDI handle; the finally block frees it even when conversion
             // throws.
