@@ -545,7 +545,7 @@ namespace FoeHelper2
 
         /// <summary>
         /// Fields for step types other than the one selected are left as they were. A validation
-        /// failure returns without closing, and IsSaved stays false.
+        /// failure returns without closing, leaves the step unchanged, and IsSaved stays false.
         /// </summary>
         private void Save_Click(object sender, RoutedEventArgs e)
         {
@@ -575,8 +575,6 @@ namespace FoeHelper2
                 _ => MacroEventType.MouseDown
             };
 
-            _event.Type = newType;
-
             if (newType == MacroEventType.KeyDown || newType == MacroEventType.KeyUp)
             {
                 if (!int.TryParse(KeyCodeTextBox.Text, out int kc))
@@ -593,9 +591,6 @@ namespace FoeHelper2
                     MessageBox.Show("Please enter valid numeric X and Y coordinates.", "Validation Error", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-                _event.MouseX = mx;
-                _event.MouseY = my;
-
                 if (newType == MacroEventType.MouseDown || newType == MacroEventType.MouseUp)
                 {
                     _event.Button = MouseButtonComboBox.SelectedIndex == 1 ? System.Windows.Forms.MouseButtons.Right : System.Windows.Forms.MouseButtons.Left;
@@ -609,6 +604,8 @@ namespace FoeHelper2
                     }
                     _event.WheelDelta = delta;
                 }
+                _event.MouseX = mx;
+                _event.MouseY = my;
             }
             else if (newType == MacroEventType.ImageSearchClick)
             {
@@ -641,6 +638,7 @@ namespace FoeHelper2
                 _event.WaitTimeoutMs = waitTimeout;
             }
 
+            _event.Type = newType;
             _event.StepName = name;
             _event.Timestamp = newTimestamp;
 
