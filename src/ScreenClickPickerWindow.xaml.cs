@@ -31,18 +31,18 @@ namespace FoeHelper2
         {
             InitializeComponent();
             this.virtualBounds = System.Windows.Forms.SystemInformation.VirtualScreen;
-            this.Left = (double)this.virtualBounds.Left;
-            this.Top = (double)this.virtualBounds.Top;
-            this.Width = (double)this.virtualBounds.Width;
-            this.Height = (double)this.virtualBounds.Height;
-            this.Loaded += new RoutedEventHandler(this.ScreenClickPickerWindow_Loaded);
-            this.KeyDown += new KeyEventHandler(this.ScreenClickPickerWindow_KeyDown);
+            this.Left = this.virtualBounds.Left;
+            this.Top = this.virtualBounds.Top;
+            this.Width = this.virtualBounds.Width;
+            this.Height = this.virtualBounds.Height;
+            this.Loaded += this.ScreenClickPickerWindow_Loaded;
+            this.KeyDown += this.ScreenClickPickerWindow_KeyDown;
         }
 
         private void ScreenClickPickerWindow_Loaded(object sender, RoutedEventArgs e)
         {
             this.screenBitmap = PixelTools.CaptureScreen(this.virtualBounds);
-            this.BackgroundImage.Source = (System.Windows.Media.ImageSource)ScreenClickPickerWindow.ConvertBitmap(this.screenBitmap);
+            this.BackgroundImage.Source = ScreenClickPickerWindow.ConvertBitmap(this.screenBitmap);
             this.Focus();
         }
 
@@ -55,22 +55,20 @@ namespace FoeHelper2
 
         private void RootGrid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            System.Windows.Point position = e.GetPosition((IInputElement)this.RootGrid);
+            System.Windows.Point position = e.GetPosition(this.RootGrid);
             // Converts the grid-relative position to screen position by adding the virtual origin,
             // e.g. Left -1920 and X 100.4 give -1820.
             this.ClickPoint = new System.Drawing.Point(this.virtualBounds.Left + (int)System.Math.Round(position.X), this.virtualBounds.Top + (int)System.Math.Round(position.Y));
             // Copied because OnClosed disposes screenBitmap; the caller owns the copy. It is null
             // if the click comes before capture.
-            this.CapturedScreenBitmap = this.screenBitmap != null ? new System.Drawing.Bitmap((Image)this.screenBitmap) : (System.Drawing.Bitmap)null;
+            this.CapturedScreenBitmap = this.screenBitmap != null ? new System.Drawing.Bitmap(this.screenBitmap) : null;
             this.HasClick = true;
             this.Close();
         }
 
         protected override void OnClosed(EventArgs e)
         {
-            Bitmap screenBitmap = this.screenBitmap;
-            if (screenBitmap != null)
-                screenBitmap.Dispose();
+            this.screenBitmap?.Dispose();
             base.OnClosed(e);
         }
 

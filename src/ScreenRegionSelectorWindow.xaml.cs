@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -26,18 +25,18 @@ namespace FoeHelper2
         {
             InitializeComponent();
             this.virtualBounds = System.Windows.Forms.SystemInformation.VirtualScreen;
-            this.Left = (double)this.virtualBounds.Left;
-            this.Top = (double)this.virtualBounds.Top;
-            this.Width = (double)this.virtualBounds.Width;
-            this.Height = (double)this.virtualBounds.Height;
-            this.Loaded += new RoutedEventHandler(this.ScreenRegionSelectorWindow_Loaded);
-            this.KeyDown += new KeyEventHandler(this.ScreenRegionSelectorWindow_KeyDown);
+            this.Left = this.virtualBounds.Left;
+            this.Top = this.virtualBounds.Top;
+            this.Width = this.virtualBounds.Width;
+            this.Height = this.virtualBounds.Height;
+            this.Loaded += this.ScreenRegionSelectorWindow_Loaded;
+            this.KeyDown += this.ScreenRegionSelectorWindow_KeyDown;
         }
 
         private void ScreenRegionSelectorWindow_Loaded(object sender, RoutedEventArgs e)
         {
             this.screenBitmap = PixelTools.CaptureScreen(this.virtualBounds);
-            this.BackgroundImage.Source = (System.Windows.Media.ImageSource)ScreenClickPickerWindow.ConvertBitmap(this.screenBitmap);
+            this.BackgroundImage.Source = ScreenClickPickerWindow.ConvertBitmap(this.screenBitmap);
             this.Focus();
         }
 
@@ -52,7 +51,7 @@ namespace FoeHelper2
         {
             if (this.screenBitmap == null)
                 return;
-            this.dragStart = e.GetPosition((IInputElement)this.RootGrid);
+            this.dragStart = e.GetPosition(this.RootGrid);
             this.RootGrid.CaptureMouse();
             this.ShowSelection(this.dragStart.Value);
             this.SelectionRectangle.Visibility = Visibility.Visible;
@@ -61,7 +60,7 @@ namespace FoeHelper2
         private void RootGrid_MouseMove(object sender, MouseEventArgs e)
         {
             if (this.dragStart.HasValue)
-                this.ShowSelection(e.GetPosition((IInputElement)this.RootGrid));
+                this.ShowSelection(e.GetPosition(this.RootGrid));
         }
 
         private void RootGrid_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
@@ -69,7 +68,7 @@ namespace FoeHelper2
             if (!this.dragStart.HasValue)
                 return;
             System.Windows.Point start = this.dragStart.Value;
-            System.Windows.Point end = e.GetPosition((IInputElement)this.RootGrid);
+            System.Windows.Point end = e.GetPosition(this.RootGrid);
             this.dragStart = null;
             this.RootGrid.ReleaseMouseCapture();
 
@@ -97,9 +96,7 @@ namespace FoeHelper2
 
         protected override void OnClosed(EventArgs e)
         {
-            Bitmap screenBitmap = this.screenBitmap;
-            if (screenBitmap != null)
-                screenBitmap.Dispose();
+            this.screenBitmap?.Dispose();
             base.OnClosed(e);
         }
     }
