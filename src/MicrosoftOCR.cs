@@ -93,7 +93,7 @@ namespace FoeHelper2
                 ownsInputBmp = true;
             }
 
-            // 1. Pre-process: Apply color mask for high-contrast text (like gold icons)
+            // Pre-process: Apply color mask for high-contrast text (like gold icons)
             if (!string.IsNullOrEmpty(colorFix))
             {
                 // The colour may be given with or without the leading '#'.
@@ -141,7 +141,7 @@ namespace FoeHelper2
                         BitmapAlphaMode.Ignore);
 
                     // Initialize Microsoft's OCR engine for English
-                    var engine = OcrEngine.TryCreateFromLanguage(new Language("en-US")) ?? null;
+                    var engine = OcrEngine.TryCreateFromLanguage(new Language("en-US"));
                     // TryCreateFromLanguage gives null when English recognition is unavailable;
                     // the finally block still disposes any copy.
                     if (engine == null) {
