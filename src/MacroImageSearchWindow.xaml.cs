@@ -93,9 +93,7 @@ namespace FoeHelper2
             if (string.IsNullOrWhiteSpace(name))
                 return;
 
-            bool deleted = MacroImageTemplateStore.DeleteTemplate(name);
-
-            if (deleted)
+            if (MacroImageTemplateStore.DeleteTemplate(name))
             {
                 PreviewImage.Source = null;
                 TemplateInfoText.Text = "Template deleted.";
@@ -176,12 +174,12 @@ namespace FoeHelper2
                 if (!picker.HasClick || capturedBitmap == null)
                     return;
 
-                using (System.Drawing.Bitmap screenBmp = capturedBitmap)
+                using (capturedBitmap)
                 using (System.Drawing.Bitmap template = new System.Drawing.Bitmap(currentTemplateBitmap))
                 {
                     // 0.92 is the minimum match score. The result is in pixel coordinates of the
                     // captured bitmap.
-                    System.Drawing.Point? found = ImageWorks.FindTemplateEmgu(template, screenBmp, 0.92f, false);
+                    System.Drawing.Point? found = ImageWorks.FindTemplateEmgu(template, capturedBitmap, 0.92f, false);
                     if (!found.HasValue)
                     {
                         FoeTools.outInfo("Template was not found on the clicked screen.", false, false);
